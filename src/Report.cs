@@ -415,7 +415,10 @@ namespace Garbenia.Ped
                     pd.AllowSomePages = false;
                     if (pd.ShowDialog(this) == DialogResult.OK)
                     {
-                        try { doc.Print(); Close(); }
+                        // The preview control leaves its preview controller on the document
+                        // (as Mono's does), so a printing one is set back first.
+                        try { doc.PrintController = new PrintControllerWithStatusDialog(new StandardPrintController());
+                            doc.Print(); Close(); }
                         catch (Exception ex)
                         {
                             MessageBox.Show(this, "Printing failed:\n" + ex.Message,
