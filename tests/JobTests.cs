@@ -62,6 +62,8 @@ namespace Garbenia.Ped.Tests
 
         static string Text(MainForm f, string label) { return Get<Label>(f, label).Text; }
 
+        static string[] Missing(MainForm f) { return ((List<string>)Call(f, "Missing")).ToArray(); }
+
         [Fact]
         public void Start_ShowsFormWithEmptyResult()
         {
@@ -112,18 +114,18 @@ namespace Garbenia.Ped.Tests
             {
                 Assert.Equal(new[] { "Equipment Type", "Fluid Group", "Fluid State", "Quality Assurance System",
                     "Production Type", "Max. Allowable Pressure (value > 0)", "Volume, V (value > 0)" },
-                    ((List<string>)Call(f, "Missing")).ToArray());
+                    Missing(f));
                 // Fired equipment asks no fluid group or state.
                 Fill(f, "fired", null, null, "qay", "s", "0", "5");
-                Assert.Equal(new[] { "Max. Allowable Pressure (value > 0)" }, ((List<string>)Call(f, "Missing")).ToArray());
+                Assert.Equal(new[] { "Max. Allowable Pressure (value > 0)" }, Missing(f));
                 Get<TextBox>(f, "tPs").Text = "abc";
-                Assert.Equal(new[] { "Max. Allowable Pressure (value > 0)" }, ((List<string>)Call(f, "Missing")).ToArray());
+                Assert.Equal(new[] { "Max. Allowable Pressure (value > 0)" }, Missing(f));
                 // Piping asks DN instead of V.
                 Pick(f, "rType", "pipe");
                 Pick(f, "rFg", "fg1");
                 Pick(f, "rVp", "vpo");
                 Get<TextBox>(f, "tPs").Text = "3";
-                Assert.Equal(new[] { "Nominal Size, DN (value > 0)" }, ((List<string>)Call(f, "Missing")).ToArray());
+                Assert.Equal(new[] { "Nominal Size, DN (value > 0)" }, Missing(f));
             }
         }
 
