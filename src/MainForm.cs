@@ -147,7 +147,7 @@ namespace Garbenia.Ped
                     g.DrawImage(L, new Rectangle(p.Width - S(25) - lw, SH(17), lw, lh));
                 }
                 else TextRenderer.DrawText(g, "GARBENIA", Theme.Title,
-                    new Point(p.Width - SH(25), SH(20)), Color.White,
+                    new Rectangle(0, SH(20), p.Width - SH(25), SH(70)), Color.White,
                     TextFormatFlags.NoPrefix | TextFormatFlags.Right);
             };
             Controls.Add(p);

@@ -343,8 +343,11 @@ namespace Garbenia.Ped
             g.FillRectangle(brAcc, L, tableBottom, W, 2);
             g.DrawString("© 2026 GARBENIA Engineering ApS. All rights reserved.", fFt, brMut, L, tableBottom + 8);
             // Far alignment anchors this text's right end at R.
-            StringFormat fr = new StringFormat(); fr.Alignment = StringAlignment.Far;
-            g.DrawString("www.garbenia.example   ·   PED Category & Module v1.6", fFt, brMut, R, tableBottom + 8, fr);
+            using (StringFormat fr = new StringFormat())
+            {
+                fr.Alignment = StringAlignment.Far;
+                g.DrawString("www.garbenia.example   ·   PED Category & Module v1.6", fFt, brMut, R, tableBottom + 8, fr);
+            }
             }
             }
         }
