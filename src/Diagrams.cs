@@ -126,11 +126,11 @@ namespace Garbenia.Ped
         }
 
         static void Line(DiagramSpec d, double x1, double y1, double x2, double y2, string label,
-            double off, double t, int side)
+            double labelX, double labelY, int side)
         {
             DLine l = new DLine();
             l.X1 = x1; l.Y1 = y1; l.X2 = x2; l.Y2 = y2; l.Label = label;
-            l.Off = off; l.T = t; l.Side = side;
+            l.LabelX = labelX; l.LabelY = labelY; l.Side = side;
             d.Lines.Add(l);
         }
 
@@ -209,14 +209,14 @@ namespace Garbenia.Ped
                 {
                     // Written along the line, on its upper side, read left to right or bottom to
                     // top: at its middle, or from its left end when it is level. Piping labels sit
-                    // at (Off, T) on the Side of the line, level beside a vertical one.
+                    // at (LabelX, LabelY) on the Side of the line, level beside a vertical one.
                     SizeF s = g.MeasureString(l.Label, fLine);
                     PointF a = new PointF(MapX(d, p, l.X1), MapY(d, p, l.Y1));
                     PointF b = new PointF(MapX(d, p, l.X2), MapY(d, p, l.Y2));
                     if (b.X < a.X || (b.X == a.X && b.Y > a.Y)) { PointF t = a; a = b; b = t; }
                     PointF c = new PointF((a.X + b.X) / 2, (a.Y + b.Y) / 2);
                     int side = 1;
-                    if (d.Dn) { c = new PointF(MapX(d, p, l.Off), MapY(d, p, l.T)); side = l.Side; }
+                    if (d.Dn) { c = new PointF(MapX(d, p, l.LabelX), MapY(d, p, l.LabelY)); side = l.Side; }
                     else if (a.Y == b.Y) c.X = a.X + 4 * k + s.Width / 2;
                     GraphicsState ls = g.Save();
                     g.TranslateTransform(c.X, c.Y);

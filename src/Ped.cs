@@ -426,8 +426,8 @@ namespace Garbenia.Ped
     internal class DLine
     {
         public double X1, Y1, X2, Y2;
-        public double T;      // yLabel (pipes only)
-        public double Off;    // xLabel (pipes only)
+        public double LabelY; // pipes only
+        public double LabelX; // pipes only
         public string Label;
         public int Side;      // pipes: -1 left / +1 right
     }
