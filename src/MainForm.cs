@@ -64,8 +64,8 @@ namespace Garbenia.Ped
             SuspendLayout();
             // Full design size of the layout; the height includes HX because everything below the
             // header band is pushed down by that amount.
-            int W = S(1510);
-            int H = S(1057) + HX;
+            int W = S(Theme.DesignW);
+            int H = S(Theme.DesignH) + HX;
             Rectangle wa = Screen.PrimaryScreen.WorkingArea;
             // The client area is clamped to the working area minus small margins. If either side
             // had to shrink, scrolling is enabled with the full design size as the minimum, so no
@@ -129,10 +129,10 @@ namespace Garbenia.Ped
                 Graphics g = e.Graphics;
                 using (SolidBrush b = new SolidBrush(Theme.Navy)) g.FillRectangle(b, 0, 0, p.Width, SH(90));
                 using (SolidBrush b = new SolidBrush(Theme.Accent)) g.FillRectangle(b, 0, SH(90), p.Width, SH(4));
-                TextRenderer.DrawText(g, "PED Category & Module", Theme.Title,
+                TextRenderer.DrawText(g, Theme.AppTitle, Theme.Title,
                     new Point(S(25), SH(8.8f)), Color.White,
                     TextFormatFlags.NoPrefix | TextFormatFlags.NoPadding);
-                TextRenderer.DrawText(g, "Classification according to the Pressure Equipment Directive 2014/68/EU", Theme.Sub,
+                TextRenderer.DrawText(g, Theme.AppSub, Theme.Sub,
                     new Point(S(25), SH(51.8f)), Theme.SubTitle,
                     TextFormatFlags.NoPrefix | TextFormatFlags.NoPadding);
                 Image L = Theme.Logo;
@@ -172,14 +172,14 @@ namespace Garbenia.Ped
             p.Paint += delegate(object sender, PaintEventArgs e)
             {
                 using (Pen bp = new Pen(Theme.Border)) e.Graphics.DrawLine(bp, 0, 0, p.Width, 0);
-                TextRenderer.DrawText(e.Graphics, "Free tool according to PED 2014/68/EU, Annex II. Runs locally on your PC; no data is sent or stored.", Theme.Small,
+                TextRenderer.DrawText(e.Graphics, Theme.FootLine1, Theme.Small,
                     new Point(S(25), r1), Theme.Muted, pt);
-                TextRenderer.DrawText(e.Graphics, "The result is for guidance only – the manufacturer remains responsible for the final classification. Need help with PED or CE marking?", Theme.Small,
+                TextRenderer.DrawText(e.Graphics, Theme.FootLine2, Theme.Small,
                     new Point(S(25), r2), Theme.Muted, pt);
                 // Drawn into a rectangle that ends 25 px before the right edge, with Right and
                 // VerticalCenter flags, so it hugs the right side independent of the two left-hand
                 // rows.
-                TextRenderer.DrawText(e.Graphics, "© 2026 GARBENIA Engineering ApS  ·  www.garbenia.example", Theme.Small,
+                TextRenderer.DrawText(e.Graphics, Theme.FootRight, Theme.Small,
                     new Rectangle(0, 0, p.Width - S(25), p.Height), Theme.Muted,
                     pt | TextFormatFlags.Right | TextFormatFlags.VerticalCenter);
             };
@@ -195,13 +195,13 @@ namespace Garbenia.Ped
             // The link starts where the second row's unpadded text ends plus a 4 px gap. LeftPad
             // is subtracted so the link's visible text, not its padding, begins at that gap.
             link.Location = new Point(S(25)
-                + TextW("The result is for guidance only – the manufacturer remains responsible for the final classification. Need help with PED or CE marking?", Theme.Small)
+                + TextW(Theme.FootLine2, Theme.Small)
                 + S(4) - LeftPad(link.Text, Theme.Small), r2);
             link.LinkClicked += delegate
             {
                 // Failure to start a browser is swallowed, so a click that cannot open the page
                 // does nothing.
-                try { System.Diagnostics.Process.Start("https://www.garbenia.example"); } catch { }
+                try { System.Diagnostics.Process.Start(Theme.ContactUrl); } catch { }
             };
             p.Controls.Add(link);
             Controls.Add(p);
@@ -365,7 +365,7 @@ namespace Garbenia.Ped
             while (x + rb.PreferredSize.Width > parent.Width - S(12) && baseSize > minSize)
             {
                 baseSize -= 0.5f;
-                rb.Font = new Font("Segoe UI", baseSize, FontStyle.Regular, GraphicsUnit.Pixel);
+                rb.Font = new Font(Theme.FontName, baseSize, FontStyle.Regular, GraphicsUnit.Pixel);
             }
             Size ps = rb.PreferredSize;
             // Placed after any shrinking, so vertical centring on cy uses the final preferred
@@ -724,7 +724,7 @@ namespace Garbenia.Ped
             {
                 MessageBox.Show(this,
                     "Please fill in all fields before calculating.\n\nMissing or invalid:\n• " + string.Join("\n• ", m.ToArray()),
-                    "PED Category & Module", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                    Theme.AppTitle, MessageBoxButtons.OK, MessageBoxIcon.Information);
                 return;
             }
             Inputs r = new Inputs();

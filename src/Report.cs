@@ -96,7 +96,7 @@ namespace Garbenia.Ped
             catch (Exception ex)
             {
                 MessageBox.Show(owner, "Printing failed:\n" + ex.Message,
-                    "PED Category & Module", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                    Theme.AppTitle, MessageBoxButtons.OK, MessageBoxIcon.Warning);
             }
         }
 
@@ -107,7 +107,7 @@ namespace Garbenia.Ped
         public static PrintDocument Create(Inputs inp)
         {
             PrintDocument doc = new PrintDocument();
-            doc.DocumentName = "PED Category & Module";
+            doc.DocumentName = Theme.AppTitle;
             // Prefer A4.
             try
             {
@@ -203,14 +203,14 @@ namespace Garbenia.Ped
             float L = m, W = pb.Width - m - m;
             float R = L + W;
             float y = 55;
-            using (Font fH = new Font("Segoe UI", 20, FontStyle.Bold))
-            using (Font fS = new Font("Segoe UI", 8.5f))
-            using (Font fL = new Font("Segoe UI", TX))
-            using (Font fB = new Font("Segoe UI", TX, FontStyle.Bold))
-            using (Font fSec = new Font("Segoe UI", 11, FontStyle.Bold))
-            using (Font fTx = new Font("Segoe UI", TX))
-            using (Font fFt = new Font("Segoe UI", 7.5f))
-            using (Font fFt2 = new Font("Segoe UI", 8))
+            using (Font fH = new Font(Theme.FontName, 20, FontStyle.Bold))
+            using (Font fS = new Font(Theme.FontName, 8.5f))
+            using (Font fL = new Font(Theme.FontName, TX))
+            using (Font fB = new Font(Theme.FontName, TX, FontStyle.Bold))
+            using (Font fSec = new Font(Theme.FontName, 11, FontStyle.Bold))
+            using (Font fTx = new Font(Theme.FontName, TX))
+            using (Font fFt = new Font(Theme.FontName, 7.5f))
+            using (Font fFt2 = new Font(Theme.FontName, 8))
             using (Pen line = new Pen(Color.FromArgb(222, 218, 210), 1))
             using (SolidBrush brNavy = new SolidBrush(Theme.Navy))
             using (SolidBrush brAcc = new SolidBrush(Theme.Accent))
@@ -222,9 +222,8 @@ namespace Garbenia.Ped
             // ---- header band ----
             g.FillRectangle(brNavy, L, y, W, 88);
             g.FillRectangle(brAcc, L, y + 88, W, 4);
-            g.DrawString("PED Category & Module", fH, Brushes.White, L + TX, y + 14, TF);
-            g.DrawString("Classification according to the Pressure Equipment Directive 2014/68/EU",
-                fS, brSub, L + TX, y + 56, TF);
+            g.DrawString(Theme.AppTitle, fH, Brushes.White, L + TX, y + 14, TF);
+            g.DrawString(Theme.AppSub, fS, brSub, L + TX, y + 56, TF);
             // The logo is 124 units wide, with its height taken from Theme.Logo's aspect ratio,
             // and it is vertically centred on the middle of the 88-high band.
             Image logo = Theme.Logo;
@@ -322,11 +321,9 @@ namespace Garbenia.Ped
             // from it.
             float tableBottom = pb.Height - 55 - 26;
             y = Section(g, y, L, W, "TABLE " + inp.Table, fSec, line);
-            const string foot = "The result is for guidance only. The manufacturer remains responsible for " +
-                "the final classification and the choice of conformity assessment procedure according to 2014/68/EU.";
-            SizeF sf = g.MeasureString(foot, fFt2, (int)W);
+            SizeF sf = g.MeasureString(Theme.Disclaimer, fFt2, (int)W);
             float fy = tableBottom - TX - sf.Height;
-            g.DrawString(foot, fFt2, brMut, new RectangleF(L, fy, W, sf.Height + 2));
+            g.DrawString(Theme.Disclaimer, fFt2, brMut, new RectangleF(L, fy, W, sf.Height + 2));
             // The diagram fills the gap between the current y and 12 above the disclaimer, capped
             // at 560, and is skipped when there is 120 or less. Its width is 1.15 × its height,
             // capped at W and centred; for example, a height of 560 gives a width of 644, centred
@@ -341,7 +338,7 @@ namespace Garbenia.Ped
             }
 
             g.FillRectangle(brAcc, L, tableBottom, W, 2);
-            g.DrawString("© 2026 GARBENIA Engineering ApS. All rights reserved.", fFt, brMut, L, tableBottom + 8);
+            g.DrawString(Theme.Copyright, fFt, brMut, L, tableBottom + 8);
             // Far alignment anchors this text's right end at R.
             using (StringFormat fr = new StringFormat())
             {
@@ -425,7 +422,7 @@ namespace Garbenia.Ped
                         catch (Exception ex)
                         {
                             MessageBox.Show(this, "Printing failed:\n" + ex.Message,
-                                "PED Category & Module", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                                Theme.AppTitle, MessageBoxButtons.OK, MessageBoxIcon.Warning);
                         }
                     }
                 }
