@@ -135,16 +135,16 @@ namespace Garbenia.Ped
                 TextRenderer.DrawText(g, Theme.AppSub, Theme.Sub,
                     new Point(S(25), SH(51.8f)), Theme.SubTitle,
                     TextFormatFlags.NoPrefix | TextFormatFlags.NoPadding);
-                Image L = Theme.Logo;
-                if (L != null)
+                Image logo = Theme.Logo;
+                if (logo != null)
                 {
                     g.InterpolationMode = InterpolationMode.HighQualityBicubic;
                     g.PixelOffsetMode = PixelOffsetMode.HighQuality;
                     // The logo is drawn SH(53.7) tall and its width keeps the image's aspect
                     // ratio. A 400×120 image with lh 54 gives lw = round(54 × 400 / 120) = 180,
                     // right-aligned 25 px from the edge.
-                    int lh = SH(53.7f), lw = (int)Math.Round(lh * (double)L.Width / L.Height);
-                    g.DrawImage(L, new Rectangle(p.Width - S(25) - lw, SH(17), lw, lh));
+                    int lh = SH(53.7f), lw = (int)Math.Round(lh * (double)logo.Width / logo.Height);
+                    g.DrawImage(logo, new Rectangle(p.Width - S(25) - lw, SH(17), lw, lh));
                 }
                 else TextRenderer.DrawText(g, "GARBENIA", Theme.Title,
                     new Rectangle(0, SH(20), p.Width - SH(25), SH(70)), Color.White,
@@ -416,7 +416,7 @@ namespace Garbenia.Ped
         void BuildProject()
         {
             Card c = AddCard(25, 116, 1460, 52, null);
-            int cy = S(26); int r;
+            int cy = S(26); int byLabelX;
             Font lf = Theme.BoldBody;
             // Each label sits a 10 px gap before its box; the columns are 26 px apart.
             int gap = S(10), step = S(26);
@@ -434,16 +434,16 @@ namespace Garbenia.Ped
             int dateLabelX = dateX - gap - TextW("Date", lf);
             // Positions are worked out right to left: the Date box is inset from the edge, its
             // label sits one gap before it, the Prepared by box sits one column step before that
-            // label, and r is where the Prepared by label starts.
+            // label, and byLabelX is where the Prepared by label starts.
             int byX = dateLabelX - step - S(203);
-            r = byX - gap - TextW("Prepared by", lf);
+            byLabelX = byX - gap - TextW("Prepared by", lf);
             AddLabel(c, "Date", lf, Theme.Navy, dateLabelX, cy);
             tDate = AddBox(c, dateX, cy, S(131), HorizontalAlignment.Left);
-            AddLabel(c, "Prepared by", lf, Theme.Navy, r, cy);   // keeps the gap to its box
+            AddLabel(c, "Prepared by", lf, Theme.Navy, byLabelX, cy);   // keeps the gap to its box
             tBy = AddBox(c, byX, cy, S(203), HorizontalAlignment.Left);
 
             // The middle column takes the room that is left, at least 120 px.
-            tSubj = AddBox(c, subjX, cy, Math.Max(S(120), (r - step) - subjX), HorizontalAlignment.Left);
+            tSubj = AddBox(c, subjX, cy, Math.Max(S(120), (byLabelX - step) - subjX), HorizontalAlignment.Left);
 
             // The boxes are created in a different order, so the tab order is set explicitly to
             // run left to right across the row.
