@@ -109,7 +109,7 @@ namespace Garbenia.Ped
         /// Scales a design value by the header factor KH instead of the body factor. If KH is 1.25,
         /// SH(94) is Math.Round(117.5) = 118.
         /// </summary>
-        static int SH(float v) { return (int)Math.Round((double)(v * Theme.KH)); }   // header band scale
+        static int SH(float v) { return (int)Math.Round(v * Theme.KH); }   // header band scale
         /// <summary>
         /// Extra height the header band gains over the body scale. If S(94) is 94 and KH is 1.25,
         /// HX is 118 − 94 = 24, and every card, button and the footer sit 24 px lower.

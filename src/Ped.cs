@@ -136,8 +136,8 @@ namespace Garbenia.Ped
             // layout never grows beyond its DPI-natural size. Example at 96 DPI on a 1920×1040
             // working area: (1920−20)/1510 ≈ 1.258 and (1040−45)/1057 ≈ 0.941, so k ≈ 0.941 and K
             // ≈ 0.819.
-            float k = Math.Min(dpi, Math.Min((wa.Width - sBorders) / (float)DesignW,
-                                             (wa.Height - sChrome) / (float)DesignH));
+            float k = Math.Min(dpi, Math.Min((wa.Width - sBorders) / DesignW,
+                                             (wa.Height - sChrome) / DesignH));
             // This floor keeps very small screens readable, but the scaled layout can then be
             // larger than the working area.
             if (k < 0.6f * dpi) k = 0.6f * dpi;

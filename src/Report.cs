@@ -205,10 +205,10 @@ namespace Garbenia.Ped
             float y = 55;
             using (Font fH = new Font(Theme.FontName, 20, FontStyle.Bold))
             using (Font fS = new Font(Theme.FontName, 8.5f))
-            using (Font fL = new Font(Theme.FontName, TX))
-            using (Font fB = new Font(Theme.FontName, TX, FontStyle.Bold))
+            using (Font fL = new Font(Theme.FontName, 10))
+            using (Font fB = new Font(Theme.FontName, 10, FontStyle.Bold))
             using (Font fSec = new Font(Theme.FontName, 11, FontStyle.Bold))
-            using (Font fTx = new Font(Theme.FontName, TX))
+            using (Font fTx = new Font(Theme.FontName, 10))
             using (Font fFt = new Font(Theme.FontName, 7.5f))
             using (Font fFt2 = new Font(Theme.FontName, 8))
             using (Pen line = new Pen(Color.FromArgb(222, 218, 210), 1))
@@ -368,9 +368,9 @@ namespace Garbenia.Ped
             // The height is 94% of the working area or Theme.S(1080), whichever is smaller, and
             // the width is 0.78 of that height (at most 90% of the screen width), which gives a
             // portrait window.
-            int h = (int)Math.Min(wa.Height * 0.94, Theme.S(2160 / 2));
+            int h = (int)Math.Min(wa.Height * 0.94, Theme.S(1080));
             int w = (int)Math.Min(wa.Width * 0.9, h * 0.78);
-            this.Size = new Size(w, h);
+            Size = new Size(w, h);
 
             Panel tb = new Panel();
             tb.Dock = DockStyle.Top; tb.Height = Theme.S(64); tb.BackColor = Theme.Navy;
